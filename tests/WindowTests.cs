@@ -1,0 +1,96 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace RaldeLor.Tests
+{
+    public class WindowTests
+    {
+        [Fact]
+        public void Open_ShowsHeaderFieldsButtonsAndEmbeddedArt()
+        {
+            using (Sandbox box = new Sandbox())
+            using (MainForm form = FormDriver.Open())
+            {
+                Assert.StartsWith("超级解压 FlashUnzip", form.Text);
+                foreach (string text in new[] { "超级解压", "vendor-home.example", "7z.exe：", "输出目录：", "把压缩包 / 文件夹拖到这里" })
+                    FormDriver.Find<Control>(form, text);
+                foreach (string text in new[] { "选择7z", "选择目录", "添加压缩包", "添加文件夹", "清空列表", "开始解压", "停止", "打开日志" })
+                    FormDriver.Find<Button>(form, text);
+                Assert.Equal(Sandbox.SevenZip, FormDriver.Field<TextBox>(form, "txtSevenZip").Text);
+                Assert.Equal(new Size(150, 39), FormDriver.Field<PictureBox>(form, "logoBox").Image.Size);
+                // The embedded icon is the blank one, so its centre is transparent.
+                Assert.Equal(0, form.Icon.ToBitmap().GetPixel(16, 16).A);
+            }
+        }
+
+        [Fact]
+        public void Open_DetectsSevenZip_SavedPathThenRegistryThenPath()
+        {
+            using (Sandbox box = new Sandbox("SevenZip=/nowhere/7z.exe"))
+            {
+                string onPath = box.File("path/7z.exe");
+                string inRegistry = box.File("registry/7z.exe");
+                // PATH is split on ';', as on Windows.
+                Environment.SetEnvironmentVariable("PATH", "/nowhere;" + Path.GetDirectoryName(onPath));
+                using (MainForm form = FormDriver.Open())
+                    Assert.Equal(onPath, FormDriver.Field<TextBox>(form, "txtSevenZip").Text);
+                try
+                {
+                    foreach (string name in new[] { "Path", "InstallPath" })
+                    {
+                        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\7-Zip"))
+                        {
+                            key.DeleteValue("Path", false);
+                            key.SetValue(name, Path.GetDirectoryName(inRegistry));
+                        }
+                        using (MainForm form = FormDriver.Open())
+                            Assert.Equal(inRegistry, FormDriver.Field<TextBox>(form, "txtSevenZip").Text);
+                    }
+                }
+                finally
+                {
+                    Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\7-Zip", false);
+                }
+                File.WriteAllText(box.SettingsFile, "SevenZip=" + onPath.Replace("path", "registry"));
+                using (MainForm form = FormDriver.Open())
+                    Assert.Equal(inRegistry, FormDriver.Field<TextBox>(form, "txtSevenZip").Text);
+            }
+        }
+
+        [Fact]
+        public void InputList_TakesDropsAndDialogs_SkipsMissingAndRepeats_Clears()
+        {
+            using (Sandbox box = new Sandbox())
+            using (MainForm form = FormDriver.Open())
+            {
+                string a = box.File("in/a.zip");
+                string b = box.File("in/b.7z");
+                string folder = Path.Combine(box.Root, "in");
+                ListBox list = FormDriver.Field<ListBox>(form, "lstInputs");
+                Label tip = FormDriver.Field<Label>(form, "dropTip");
+                DataObject data = new DataObject(DataFormats.FileDrop, new[] { a, "/nowhere/c.zip", a, folder });
+                FormDriver.Call(list, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+                Assert.Equal(new object[] { a, folder }, list.Items.Cast<object>());
+                Assert.False(tip.Visible);
+
+                using (new Dialogs(form, dialog => FormDriver.ChooseFile(dialog, "\"" + b + "\" \"" + a + "\"")))
+                    FormDriver.Click(form, "添加压缩包");
+                Assert.Equal(new object[] { a, folder, b }, list.Items.Cast<object>());
+
+                string other = Directory.CreateDirectory(Path.Combine(box.Root, "other")).FullName;
+                using (new Dialogs(form, dialog => FormDriver.ChooseFolder(dialog, other)))
+                    FormDriver.Click(form, "添加文件夹");
+                Assert.Equal(other, list.Items[3]);
+
+                FormDriver.Click(form, "清空列表");
+                Assert.Empty(list.Items);
+                Assert.True(tip.Visible);
+            }
+        }
+    }
+}
