@@ -508,12 +508,25 @@ namespace RaldeLor
 
         private void OpenHomePage()
         {
-            try { Process.Start(new ProcessStartInfo(HomeUrl) { UseShellExecute = true }); }
+            try { OpenWithDesktop(HomeUrl); }
             catch
             {
                 try { Clipboard.SetText(HomeUrl); } catch { }
                 MessageBox.Show(this, "官网地址已复制：" + HomeUrl, "打开官网", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
+        }
+
+        /// <summary>
+        /// This opens a folder, file or address with the desktop's handler. Mono's shell execute
+        /// never reaches xdg-open, so on Unix xdg-open is started directly; when it is missing,
+        /// starting it throws like a failed shell execute.
+        /// </summary>
+        private void OpenWithDesktop(string target)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start(new ProcessStartInfo("xdg-open", Quote(target)) { UseShellExecute = false });
+            else
+                Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
         }
 
         private void UpdateDropTip()
@@ -1704,7 +1717,7 @@ namespace RaldeLor
                     }
                 }
                 if (string.IsNullOrWhiteSpace(target) || !Directory.Exists(target)) return;
-                Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+                OpenWithDesktop(target);
             }
             catch (Exception ex)
             {
@@ -1775,7 +1788,7 @@ namespace RaldeLor
         {
             if (File.Exists(logPath))
             {
-                try { Process.Start(logPath); }
+                try { OpenWithDesktop(logPath); }
                 catch { }
             }
         }

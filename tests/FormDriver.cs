@@ -127,6 +127,15 @@ namespace RaldeLor.Tests
             return form;
         }
 
+        /// <summary>
+        /// Drops the paths on the input list, as the desktop does.
+        /// </summary>
+        public static void Drop(MainForm form, params string[] paths)
+        {
+            DataObject data = new DataObject(DataFormats.FileDrop, paths);
+            Call(Field<ListBox>(form, "lstInputs"), "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+        }
+
         public static T Field<T>(object owner, string name)
         {
             return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
@@ -177,6 +186,7 @@ namespace RaldeLor.Tests
             Button start = Find<Button>(form, "开始解压");
             start.PerformClick();
             PumpUntil(() => start.Enabled && !Field<bool>(form, "isRunning"));
+            Application.DoEvents();
         }
 
         public static string Stats(MainForm form)

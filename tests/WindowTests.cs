@@ -73,8 +73,7 @@ namespace RaldeLor.Tests
                 string folder = Path.Combine(box.Root, "in");
                 ListBox list = FormDriver.Field<ListBox>(form, "lstInputs");
                 Label tip = FormDriver.Field<Label>(form, "dropTip");
-                DataObject data = new DataObject(DataFormats.FileDrop, new[] { a, "/nowhere/c.zip", a, folder });
-                FormDriver.Call(list, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+                FormDriver.Drop(form, a, "/nowhere/c.zip", a, folder);
                 Assert.Equal(new object[] { a, folder }, list.Items.Cast<object>());
                 Assert.False(tip.Visible);
 
@@ -90,6 +89,86 @@ namespace RaldeLor.Tests
                 FormDriver.Click(form, "清空列表");
                 Assert.Empty(list.Items);
                 Assert.True(tip.Visible);
+            }
+        }
+   
+        [Fact]
+        public void Choices_SevenZipDialog_OutputFolderOnlyWhenNotBeside()
+        {
+            using (Sandbox box = new Sandbox())
+            using (MainForm form = FormDriver.Open())
+            {
+                string chosen = box.File("tools/7z.exe");
+                using (new Dialogs(form, dialog => FormDriver.ChooseFile(dialog, chosen)))
+                    FormDriver.Click(form, "选择7z");
+                Assert.Equal(chosen, FormDriver.Field<TextBox>(form, "txtSevenZip").Text);
+
+                TextBox output = FormDriver.Field<TextBox>(form, "txtOutputRoot");
+                Button browse = FormDriver.Find<Button>(form, "选择目录");
+                CheckBox beside = FormDriver.Find<CheckBox>(form, "解压到原位置");
+                Assert.False(output.Enabled || browse.Enabled);
+                beside.Checked = false;
+                Assert.True(output.Enabled && browse.Enabled);
+                using (new Dialogs(form, dialog => FormDriver.ChooseFolder(dialog, box.Root)))
+                    FormDriver.Click(form, "选择目录");
+                Assert.Equal(box.Root, output.Text);
+                beside.Checked = true;
+                Assert.False(output.Enabled || browse.Enabled);
+            }
+        }
+
+        [Fact]
+        public void Settings_SaveAppliesAndWrites_CancelLeavesAll_CloseWrites()
+        {
+            using (Sandbox box = new Sandbox())
+            using (MainForm form = FormDriver.Open())
+            {
+                CheckBox delete = FormDriver.Field<CheckBox>(form, "chkDeleteArchiveAfterSuccess");
+                Control gear = FormDriver.Field<Control>(form, "btnSettings");
+                string before = File.ReadAllText(box.SettingsFile);
+                foreach (string button in new[] { "取消", "保存" })
+                {
+                    using (Dialogs dialogs = new Dialogs(form, dialog =>
+                    {
+                        Assert.Equal(7, FormDriver.All(dialog).OfType<CheckBox>().Count());
+                        FormDriver.Find<CheckBox>(dialog, "成功后删除原压缩包").Checked = true;
+                        FormDriver.Click(dialog, button);
+                    }))
+                    {
+                        FormDriver.Call(gear, "OnClick", EventArgs.Empty);
+                        Assert.Equal("复杂设置|", dialogs.Seen.Single());
+                    }
+                    Assert.Equal(button == "保存", delete.Checked);
+                    Assert.Equal(button == "保存", File.ReadAllText(box.SettingsFile) != before);
+                }
+                Assert.Contains("DeleteAfterSuccess=1", File.ReadAllLines(box.SettingsFile));
+
+                FormDriver.Field<NumericUpDown>(form, "numParallel").Value = 9;
+                form.Close();
+                Assert.Contains("Parallel=9", File.ReadAllLines(box.SettingsFile));
+            }
+        }
+
+        [Fact]
+        public void Settings_LoadClampsAndIgnoresOutOfRange_MigratesOldFileOnce()
+        {
+            using (Sandbox box = new Sandbox("Parallel=40", "WindowWidth=500", "WindowHeight=700", "OutputBeside=0", "no key here", "OutputRoot=/a=b"))
+            {
+                string old = Path.Combine(box.Root, "config", "RaldeLor", "settings.ini");
+                Directory.CreateDirectory(Path.GetDirectoryName(old));
+                File.WriteAllText(old, "Parallel=7\n");
+                using (MainForm form = FormDriver.Open())
+                {
+                    Assert.Equal(16, FormDriver.Field<NumericUpDown>(form, "numParallel").Value);
+                    Assert.Equal(1060, form.Width);
+                    Assert.Equal(700, form.Height);
+                    Assert.True(FormDriver.Field<TextBox>(form, "txtOutputRoot").Enabled);
+                    Assert.Equal("/a=b", FormDriver.Field<TextBox>(form, "txtOutputRoot").Text);
+                }
+
+                File.Delete(box.SettingsFile);
+                using (MainForm form = FormDriver.Open())
+                    Assert.Equal(7, FormDriver.Field<NumericUpDown>(form, "numParallel").Value);
             }
         }
     }
