@@ -1027,7 +1027,7 @@ namespace RaldeLor
                 // Output is counted only after every worker has finished, so no folder changes
                 // while it is being measured.
                 await Task.Run(() => CountFinalOutput(cts.Token));
-                FinishRun(true);
+                FinishRun(!cts.IsCancellationRequested);
             }
             catch (Exception ex)
             {

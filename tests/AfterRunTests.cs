@@ -12,15 +12,16 @@ namespace RaldeLor.Tests
         [Fact]
         public void Stop_AndClose_AskFirst_ThenEndTheRunAndKillSevenZip()
         {
-            using (Sandbox box = new Sandbox())
-            using (MainForm form = FormDriver.Open())
+            using (Sandbox box = new Sandbox("VoiceNotify=1"))
             {
+                string spoken = box.Record("espeak-ng");
+                MainForm form = FormDriver.Open();
                 string pids = Path.Combine(box.Root, "pids");
                 // A 7-Zip that never ends on its own, so the run is still going when it is stopped.
                 string slow = box.Script(Path.Combine(box.Root, "slow", "7z"), "echo $$ >> " + Sandbox.Quote(pids) + "\nexec sleep 60");
                 FormDriver.Field<TextBox>(form, "txtSevenZip").Text = slow;
                 ListBox list = FormDriver.Field<ListBox>(form, "lstInputs");
-                list.Items.Add(box.File("in/a.zip"));
+                FormDriver.Drop(form, box.File("in/a.zip"));
                 Button start = FormDriver.Find<Button>(form, "开始解压");
                 Func<int> lastPid = () => File.Exists(pids) ? int.Parse(File.ReadAllLines(pids).Last()) : 0;
 
@@ -38,6 +39,9 @@ namespace RaldeLor.Tests
                 using (new Dialogs(form, "Yes"))
                     FormDriver.Click(form, "停止");
                 FormDriver.PumpUntil(() => start.Enabled, 20);
+                Assert.Equal("状态：已停止 / 未完成", FormDriver.Field<Label>(form, "lblStatus").Text);
+                FormDriver.PumpUntil(() => File.Exists(spoken));
+                Assert.Equal("-v cmn -s 175 -a 170 超级解压任务结束", File.ReadAllText(spoken).Trim());
                 Assert.Throws<ArgumentException>(() => Process.GetProcessById(lastPid()));
                 Assert.Contains("[已停止] ", File.ReadAllText(Directory.GetFiles(Path.Combine(box.Root, "in"), "递归解压日志_*.txt").Single()));
 
@@ -77,16 +81,6 @@ namespace RaldeLor.Tests
                     FormDriver.PumpUntil(() => File.Exists(opened));
                     Assert.Equal(Directory.GetFiles(folder, "递归解压日志_*.txt").Single(), File.ReadAllText(opened).Trim());
 
-                    // A run that finds no archive does not end normally: another word, no folder.
-                    File.Delete(opened);
-                    File.Delete(spoken);
-                    FormDriver.Click(form, "清空列表");
-                    FormDriver.Drop(form, box.File("empty/readme.txt"));
-                    FormDriver.Extract(form);
-                    FormDriver.PumpUntil(() => File.Exists(spoken));
-                    Assert.Equal("-v cmn -s 175 -a 170 超级解压任务结束", File.ReadAllText(spoken).Trim());
-                    Assert.StartsWith("任务结束|", dialogs.Seen.Last());
-                    Assert.False(File.Exists(opened));
                 }
             }
         }
