@@ -13,9 +13,9 @@ namespace RaldeLor.Tests
         public void Stop_AndClose_AskFirst_ThenEndTheRunAndKillSevenZip()
         {
             using (Sandbox box = new Sandbox("VoiceNotify=1"))
+            using (MainForm form = FormDriver.Open())
             {
                 string spoken = box.Record("espeak-ng");
-                MainForm form = FormDriver.Open();
                 string pids = Path.Combine(box.Root, "pids");
                 // A 7-Zip that never ends on its own, so the run is still going when it is stopped.
                 string slow = box.Script(Path.Combine(box.Root, "slow", "7z"), "echo $$ >> " + Sandbox.Quote(pids) + "\nexec sleep 60");
@@ -24,6 +24,7 @@ namespace RaldeLor.Tests
                 FormDriver.Drop(form, box.File("in/a.zip"));
                 Button start = FormDriver.Find<Button>(form, "开始解压");
                 Func<int> lastPid = () => File.Exists(pids) ? int.Parse(File.ReadAllLines(pids).Last()) : 0;
+                Func<bool> killed = () => { try { Process.GetProcessById(lastPid()); return false; } catch (ArgumentException) { return true; } };
 
                 start.PerformClick();
                 FormDriver.PumpUntil(() => lastPid() != 0);
@@ -42,7 +43,7 @@ namespace RaldeLor.Tests
                 Assert.Equal("状态：已停止 / 未完成", FormDriver.Field<Label>(form, "lblStatus").Text);
                 FormDriver.PumpUntil(() => File.Exists(spoken));
                 Assert.Equal("-v cmn -s 175 -a 170 超级解压任务结束", File.ReadAllText(spoken).Trim());
-                Assert.Throws<ArgumentException>(() => Process.GetProcessById(lastPid()));
+                Assert.True(killed());
                 Assert.Contains("[已停止] ", File.ReadAllText(Directory.GetFiles(Path.Combine(box.Root, "in"), "递归解压日志_*.txt").Single()));
 
                 int firstPid = lastPid();
@@ -51,7 +52,7 @@ namespace RaldeLor.Tests
                 using (new Dialogs(form, "Yes"))
                     form.Close();
                 Assert.True(form.IsDisposed);
-                FormDriver.PumpUntil(() => { try { Process.GetProcessById(lastPid()); return false; } catch (ArgumentException) { return true; } }, 20);
+                FormDriver.PumpUntil(killed, 20);
             }
         }
 
@@ -80,7 +81,6 @@ namespace RaldeLor.Tests
                     FormDriver.Click(form, "打开日志");
                     FormDriver.PumpUntil(() => File.Exists(opened));
                     Assert.Equal(Directory.GetFiles(folder, "递归解压日志_*.txt").Single(), File.ReadAllText(opened).Trim());
-
                 }
             }
         }

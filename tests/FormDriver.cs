@@ -72,13 +72,13 @@ namespace RaldeLor.Tests
 
         /// <summary>
         /// Puts a script of the given name first on PATH. It appends its arguments, one line a
-        /// call, to the file it returns, then runs the given shell line.
+        /// call, to the file it returns.
         /// </summary>
-        public string Record(string command, string then = "")
+        public string Record(string command)
         {
             string bin = Path.Combine(Root, "bin");
             string log = Path.Combine(Root, command + ".log");
-            Script(Path.Combine(bin, command), "echo \"$@\" >> " + Quote(log) + "\n" + then);
+            Script(Path.Combine(bin, command), "echo \"$@\" >> " + Quote(log));
             Environment.SetEnvironmentVariable("PATH", bin + ":" + oldPath);
             return log;
         }
