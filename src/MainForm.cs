@@ -46,6 +46,9 @@ namespace RaldeLor
         private readonly List<Process> activeProcesses = new List<Process>();
 
         private readonly object logLock = new object();
+        // Every 7-Zip run holds the read side. A scan of the shared dated folder takes the write
+        // side, so it never queues a nested archive that another 7-Zip is still writing there.
+        private readonly ReaderWriterLockSlim extractLock = new ReaderWriterLockSlim();
         private readonly ConcurrentBag<AutomaticBatchResult> automaticBatchResults = new ConcurrentBag<AutomaticBatchResult>();
 
         private TextBox txtSevenZip;
@@ -995,10 +998,9 @@ namespace RaldeLor
                 return;
             }
 
-            PrepareRun();
-
             try
             {
+                PrepareRun();
                 AddInitialJobs();
                 if (totalQueued <= 0)
                 {
@@ -1218,9 +1220,11 @@ namespace RaldeLor
             string outDir = MakeOutputDirectory(job);
             Directory.CreateDirectory(outDir);
 
+            extractLock.EnterReadLock();
             Stopwatch sw = Stopwatch.StartNew();
             string output;
             int code = Run7ZipExtract(archive, outDir, token, out output);
+            extractLock.ExitReadLock();
             sw.Stop();
 
             // A cancelled job is counted as neither success nor failure. It is only logged.
@@ -1253,8 +1257,12 @@ namespace RaldeLor
 
                 // The output folder is scanned recursively for nested archives, and they are
                 // queued as children. This is what makes the unpacking recursive. The dedupe set
-                // stops an archive from being queued twice.
+                // stops an archive from being queued twice. The dated folder is shared, so its scan
+                // waits until no other 7-Zip is writing.
+                bool sharedOutput = extractInitialToDateFolder && !job.IsChild;
+                if (sharedOutput) extractLock.EnterWriteLock();
                 ScanFolderForArchives(outDir, true, true);
+                if (sharedOutput) extractLock.ExitWriteLock();
                 // The archive is deleted only after a successful extraction and after its output
                 // has been scanned.
                 if (deleteAfterSuccess) TryDeleteArchive(archive);

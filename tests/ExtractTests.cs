@@ -9,7 +9,7 @@ namespace RaldeLor.Tests
     public class ExtractTests
     {
         [Fact]
-        public void Start_RefusesWithoutSevenZipInputsOrOutputFolder()
+        public void Start_RefusesWithoutSevenZipInputsOrOutputFolder_EndsOnOneItCannotMake()
         {
             using (Sandbox box = new Sandbox("SevenZip=/nowhere/7z.exe"))
             using (MainForm form = FormDriver.Open())
@@ -26,6 +26,10 @@ namespace RaldeLor.Tests
                 FormDriver.Click(form, "开始解压");
                 Assert.Equal(new[] { "缺少 7-Zip", "没有任务", "缺少输出目录" }, dialogs.Seen.Select(x => x.Split('|')[0]));
                 Assert.False(Directory.Exists(Path.Combine(box.Root, "in", "outer")));
+
+                FormDriver.Field<TextBox>(form, "txtOutputRoot").Text = Path.Combine(archive, "out");
+                FormDriver.Extract(form);
+                Assert.Contains("程序异常", FormDriver.Field<TextBox>(form, "txtLog").Text);
             }
         }
 
@@ -128,13 +132,19 @@ namespace RaldeLor.Tests
         [Fact]
         public void Start_DateFolderTakesTopArchivesAndTodaysExcel_DeletesAfterSuccess()
         {
-            using (Sandbox box = new Sandbox("ExtractInitialToDateFolder=1", "DeleteAfterSuccess=1"))
+            using (Sandbox box = new Sandbox("ExtractInitialToDateFolder=1", "DeleteAfterSuccess=1", "Parallel=2"))
             using (MainForm form = FormDriver.Open())
             {
                 string archive = box.Nested("in/outer.7z");
                 box.File("in/today.xlsx");
-                FormDriver.Drop(form, archive);
+                // The second archive is still writing its large nested zip into the shared dated
+                // folder when the first one's output is scanned.
+                File.WriteAllBytes(Path.Combine(box.Root, "make", "zeros.bin"), new byte[300000000]);
+                box.Pack("make/big.zip", "make", "-mx0", "zeros.bin");
+                string slow = box.Pack("in/slow.7z", "make", "-m0=PPMd", "big.zip");
+                FormDriver.Drop(form, archive, slow);
                 FormDriver.Extract(form);
+                Assert.StartsWith("总任务 4 | 成功 4 | 失败 0", FormDriver.Stats(form));
                 string dated = Path.Combine(box.Root, "in", DateTime.Now.ToString("yyyy-MM-dd"));
                 Assert.True(File.Exists(Path.Combine(dated, "today.xlsx")));
                 Assert.True(File.Exists(Path.Combine(dated, "inner", "a.txt")));
