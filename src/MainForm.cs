@@ -28,14 +28,14 @@ namespace RaldeLor
         private readonly string[] ArchiveExtensions = new[] { ".zip", ".rar", ".7z", ".tar", ".gz", ".tgz", ".bz2", ".xz", ".cab", ".iso", ".001" };
         private readonly string HomeUrl = "https://vendor-home.example";
 
-        private readonly Color PageBackColor = Color.FromArgb(246, 248, 247);
-        private readonly Color PanelBackColor = Color.FromArgb(255, 253, 247);
-        private readonly Color HeaderBackColor = Color.FromArgb(255, 244, 224);
-        private readonly Color InkColor = Color.FromArgb(25, 45, 48);
-        private readonly Color MutedColor = Color.FromArgb(91, 112, 114);
-        private readonly Color BrandColor = Color.FromArgb(17, 124, 118);
-        private readonly Color AccentColor = Color.FromArgb(246, 128, 88);
-        private readonly Color BorderColor = Color.FromArgb(201, 216, 214);
+        private static readonly Color PageBackColor = Color.FromArgb(246, 248, 247);
+        private static readonly Color PanelBackColor = Color.FromArgb(255, 253, 247);
+        private static readonly Color HeaderBackColor = Color.FromArgb(255, 244, 224);
+        private static readonly Color InkColor = Color.FromArgb(25, 45, 48);
+        private static readonly Color MutedColor = Color.FromArgb(91, 112, 114);
+        private static readonly Color BrandColor = Color.FromArgb(17, 124, 118);
+        private static readonly Color AccentColor = Color.FromArgb(246, 128, 88);
+        private static readonly Color BorderColor = Color.FromArgb(201, 216, 214);
 
         private readonly object knownLock = new object();
         private readonly HashSet<string> knownArchives = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -1952,9 +1952,9 @@ namespace RaldeLor
                 // The control clears with its parent's back color so it looks transparent around
                 // the circle.
                 e.Graphics.Clear(Parent == null ? Color.Transparent : Parent.BackColor);
-                Color ring = hovering ? Color.FromArgb(255, 244, 224) : Color.FromArgb(255, 253, 247);
-                Color border = hovering ? Color.FromArgb(246, 128, 88) : Color.FromArgb(201, 216, 214);
-                Color symbol = hovering ? Color.FromArgb(246, 128, 88) : Color.FromArgb(17, 124, 118);
+                Color ring = hovering ? HeaderBackColor : PanelBackColor;
+                Color border = hovering ? AccentColor : BorderColor;
+                Color symbol = hovering ? AccentColor : BrandColor;
                 using (SolidBrush brush = new SolidBrush(ring))
                 using (Pen pen = new Pen(border, 1.4F))
                 {
