@@ -174,8 +174,7 @@ namespace RaldeLor
             chkExtractInitialToDateFolder.Checked = false;
             // The requested parallel count is clamped to the control's range of 1 to 16. Setting
             // Value out of range would throw.
-            decimal parallelValue = Math.Max((int)numParallel.Minimum, Math.Min((int)numParallel.Maximum, automaticBatchOptions.ParallelCount));
-            numParallel.Value = parallelValue;
+            numParallel.Value = Math.Max(numParallel.Minimum, Math.Min(numParallel.Maximum, automaticBatchOptions.ParallelCount));
             BtnStart_Click(this, EventArgs.Empty);
         }
 
@@ -784,8 +783,7 @@ namespace RaldeLor
         {
             // A saved 7z.exe path that still exists is kept, and detection is skipped.
             if (!string.IsNullOrWhiteSpace(txtSevenZip.Text) && File.Exists(txtSevenZip.Text)) return;
-            string detected = DetectSevenZip();
-            txtSevenZip.Text = detected;
+            txtSevenZip.Text = DetectSevenZip();
         }
 
         private string DetectSevenZip()
@@ -880,11 +878,10 @@ namespace RaldeLor
                 string baseFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FlashUnzip", "Internal7zip");
                 Directory.CreateDirectory(baseFolder);
                 string target7z = Path.Combine(baseFolder, "7z.exe");
-                bool extracted7z = ExtractEmbeddedFile("SELTETIX.Resources.7z.exe", target7z);
+                ExtractEmbeddedFile("SELTETIX.Resources.7z.exe", target7z);
                 ExtractEmbeddedFile("SELTETIX.Resources.7z.dll", Path.Combine(baseFolder, "7z.dll"));
                 ExtractEmbeddedFile("SELTETIX.Resources.7-zip.dll", Path.Combine(baseFolder, "7-zip.dll"));
                 if (File.Exists(target7z)) return target7z;
-                if (extracted7z && File.Exists(target7z)) return target7z;
             }
             catch { }
             return "";
@@ -1881,7 +1878,6 @@ namespace RaldeLor
         {
             // Anything under a minute shows fractional seconds, for example "42.5 秒". Longer spans
             // are rounded to whole seconds, for example 3725 s gives 1 h 2 m 5 s.
-            if (t.TotalSeconds < 1) return t.TotalSeconds.ToString("0.###") + " 秒";
             if (t.TotalMinutes < 1) return t.TotalSeconds.ToString("0.###") + " 秒";
             if (t.TotalHours < 1)
             {
